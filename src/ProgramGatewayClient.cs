@@ -310,9 +310,8 @@ namespace ProgramGateway
             // channel, because the session state belongs to the channel.
             this.Set_Appserver(g_valueA, g_valueB);
 
-            // A result of 1 means the login failed. ProgramLogin reports communication and timeout
-            // failures as 0, so in that case the retry that follows still runs on a channel with
-            // no login.
+            // A result of 1 means the login failed, whether the server refused it or the
+            // channel could not reach the server.
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
                 throw new COMException(g_Txterror);
@@ -354,18 +353,17 @@ namespace ProgramGateway
             }
             catch (System.ServiceModel.CommunicationException ex)
             {
-                // A transport failure returns 0 with the error text in p_txtError, so callers that
-                // only check the result for 1 treat it as success. p_data_out is then the integer
-                // 0, not an array.
+                // A transport failure is a failed login: 1, with the error text in p_txtError.
+                // p_data_out is then the integer 0, not an array.
                 p_data_out = 0;
                 p_txtError = ex.Message;
-                return 0;
+                return 1;
             }
             catch (System.TimeoutException ex)
             {
                 p_data_out = 0;
                 p_txtError = ex.Message;
-                return 0;
+                return 1;
             }
             catch (Exception ex)
             {
