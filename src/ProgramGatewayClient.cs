@@ -84,15 +84,11 @@ namespace ProgramGateway
                 }
                 return variant;
             }
-            catch (System.TimeoutException)
+            catch (System.TimeoutException ex)
             {
-                this.InicializaServer();
-                object variant = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (variant == null)
-                { // Si el metodo no retorno nada, no se va a reconocer como un variant
-                    return DBNull.Value;
-                }
-                return variant;
+                // The server may have applied the delta before the timeout, so it is not sent
+                // again.
+                throw new COMException(ex.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -186,8 +182,7 @@ namespace ProgramGateway
             }
             catch (System.TimeoutException ex)
             {
-                // This call is not retried after a timeout, unlike AS_ApplyUpdates, AS_GetRecords
-                // and EjecutarSQL.
+                // This call is not retried after a timeout, unlike AS_GetRecords and EjecutarSQL.
                 throw new COMException(ex.GetType().FullName + Message);
             }
             catch (Exception ex)

@@ -2,7 +2,10 @@ using System;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace ProgramGateway.Tests
@@ -218,6 +221,22 @@ namespace ProgramGateway.Tests
             string error;
             Assert.Equal(0, client.EjecutarSQL(new object[] { "SELECT 1" }, out datos, out error));
             Assert.Equal("SELECT 1", ((object[])datos)[1]);
+        }
+
+        [Fact]
+        public void AfterATimeout_ApplyUpdatesIsNotSentAgain()
+        {
+            // The channel waits one second, while the server is paused for two and then applies
+            // the delta late.
+            ProgramGatewayClient client = LogIn();
+            FieldInfo com = typeof(ProgramGatewayClient).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance);
+            ((IContextChannel)com.GetValue(client)).OperationTimeout = TimeSpan.FromSeconds(1);
+            Process.Start("kill", "-STOP " + server.Id).WaitForExit();
+            Task resumed = Task.Delay(2000).ContinueWith(t => Process.Start("kill", "-CONT " + server.Id).WaitForExit());
+            object owner = null;
+            int errores;
+            Assert.Throws<COMException>(() => client.AS_ApplyUpdates("dspA", "delta", 0, out errores, ref owner));
+            resumed.Wait();
         }
 
         [Fact]
