@@ -315,12 +315,17 @@ namespace ProgramGateway
 
         /// <summary>
         /// Opens a new channel and stores both values for later reconnects. Calling it again
-        /// replaces com without closing the previous channel.
+        /// aborts the previous channel, which nothing uses after it is replaced.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
+
+            if (com != null)
+            {
+                ((IClientChannel)com).Abort();
+            }
 
             KactusDiscovery.ServiceWrapper<IGatewayService> wrap = new KactusDiscovery.ServiceWrapper<IGatewayService>(valueA, valueB);
             com = wrap.Channel;
