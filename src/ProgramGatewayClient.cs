@@ -1,8 +1,4 @@
 using System;
-using System.Data.SqlClient;
-using System.Linq.Expressions;
-using System.Xml.XPath;
-using System.Net.Mail;
 
 using Midas;
 using System.ServiceModel;
