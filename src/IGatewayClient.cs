@@ -14,7 +14,7 @@ namespace ProgramGateway
         /// <summary>
         /// Must be called first, because every other member uses the channel created here.
         /// </summary>
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string host, string port);
 
         /// <summary>
         /// Returns 1 on failure and 0 on success, with the reason in p_txtError.

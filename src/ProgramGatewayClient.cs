@@ -42,8 +42,8 @@ namespace ProgramGateway
         /// Connection values from the last Set_Appserver, reused by InicializaServer to open a new
         /// channel.
         /// </summary>
-        string g_valueA;
-        string g_valueB;
+        string g_host;
+        string g_port;
 
         #region IAppServer Members
 
@@ -299,7 +299,7 @@ namespace ProgramGateway
         {
             // The order matters. A new channel is created first, and the login runs on that
             // channel, because the session state belongs to the channel.
-            this.Set_Appserver(g_valueA, g_valueB);
+            this.Set_Appserver(g_host, g_port);
 
             // A result of 1 means the login failed, whether the server refused it or the
             // channel could not reach the server.
@@ -313,17 +313,17 @@ namespace ProgramGateway
         /// Opens a new channel and stores both values for later reconnects. Calling it again
         /// aborts the previous channel, which nothing uses after it is replaced.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_port = port;
 
             if (com != null)
             {
                 ((IClientChannel)com).Abort();
             }
 
-            KactusDiscovery.ServiceWrapper<IGatewayService> wrap = new KactusDiscovery.ServiceWrapper<IGatewayService>(valueA, valueB);
+            KactusDiscovery.ServiceWrapper<IGatewayService> wrap = new KactusDiscovery.ServiceWrapper<IGatewayService>(host, port);
             com = wrap.Channel;
         }
 
